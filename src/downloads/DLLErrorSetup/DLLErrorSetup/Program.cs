@@ -1,0 +1,42 @@
+using DLLErrorSetup.Common;
+using DLLErrorSetup.Help;
+using Microsoft.VisualBasic.ApplicationServices;
+using System;
+using System.Windows;
+
+namespace DLLErrorSetup
+{
+    /// <summary>
+    /// Defines the <see cref="Program" />
+    /// </summary>
+    public class Program
+    {
+        /// <summary>
+        /// The Main
+        /// </summary>
+        /// <param name="args">The args<see cref="string[]"/></param>
+        [STAThread()]
+        private static void Main(string[] args)
+        {
+            WindowSingleInstanceHelp wfab = new WindowSingleInstanceHelp();
+            wfab.Startup += (sender, e) =>
+            {
+            SetupInfo.Current.Init((appInfo) =>
+                {
+                });
+
+            App _winApp = new App();
+                _winApp.MainWindow = new MainWindow();
+                _winApp.MainWindow.Show();
+                _winApp.Run();
+            };
+            wfab.StartupNextInstance += (sender, e) =>
+            {
+            TopMostHelp.TopMostWindows();
+            };
+
+            wfab.Run(args);
+        }
+
+    }
+}
