@@ -1,5 +1,4 @@
 using DLLErrorSetup;
-using NetPowerAnalysis.SDK.DataAnalysis;
 using System;
 using System.Collections.Generic;
 

@@ -175,15 +175,15 @@ namespace DLLErrorSetup.Models
             {
                 try
                 {
-                    if (SetupInfo.Current.SemDic.ContainsKey("qhclickid"))
+                    if (SendNetPowerTools.SemDic.ContainsKey("qhclickid"))
                     {
                         if (type == BDConvertType.Install)
                         {
-                            SendMsgToQH(SetupInfo.Current.SemDic["qhclickid"] as string, "COUSTOMIZE");
+                            SendMsgToQH(SendNetPowerTools.SemDic["qhclickid"] as string, "COUSTOMIZE");
                         }
                         else if (type == BDConvertType.ValidUser)
                         {
-                            SendMsgToQH(SetupInfo.Current.SemDic["qhclickid"] as string, "ADVISORY_BUTTON");
+                            SendMsgToQH(SendNetPowerTools.SemDic["qhclickid"] as string, "ADVISORY_BUTTON");
                         }
                     }
                     return "";
@@ -549,10 +549,10 @@ namespace DLLErrorSetup.Models
                 var platformType = SetupInfo.Current.Platform.ToString();
                 if (platformType.Equals("QH360SEM"))
                 {
-                    if (SetupInfo.Current.config_dic != null && SetupInfo.Current.SemDic != null)
+                    if (SetupInfo.Current.config_dic != null && SendNetPowerTools.SemDic != null)
                     {
                         Dictionary<string, object> dict = SetupInfo.Current.config_dic["QH360Config"] as Dictionary<string, object>;
-                        string url = SetupInfo.Current.SemDic["orginUrl"] as string;
+                        string url = SendNetPowerTools.SemDic["orginUrl"] as string;
                         foreach (string key in dict.Keys)
                         {
                             if (url.Contains(key))
@@ -566,12 +566,12 @@ namespace DLLErrorSetup.Models
                 }
                 else
                 {
-                    if (SetupInfo.Current.config_dic != null && SetupInfo.Current.SemDic != null)
+                    if (SetupInfo.Current.config_dic != null && SendNetPowerTools.SemDic != null)
                     {
                         Dictionary<string, object> dict = SetupInfo.Current.config_dic["BDConfig"] as Dictionary<string, object>;
-                        if (SetupInfo.Current.SemDic.ContainsKey("orginUrl"))
+                        if (SendNetPowerTools.SemDic.ContainsKey("orginUrl"))
                         {
-                            string url = SetupInfo.Current.SemDic["orginUrl"] as string;
+                            string url = SendNetPowerTools.SemDic["orginUrl"] as string;
                             foreach (string key in dict.Keys)
                             {
                                 if (url.Contains(key))

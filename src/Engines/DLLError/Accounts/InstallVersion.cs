@@ -11,7 +11,6 @@ using System.Web.Script.Serialization;
 using DLLErrorSetup.Common;
 using DLLErrorSetup.Models;
 using DLLErrorSetup.Until;
-using MessageBox = DLLErrorSetup.Help.MessageBox;
 namespace DLLErrorSetup.Accounts
 {
     public class InstallVersion

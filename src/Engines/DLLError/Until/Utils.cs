@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using MessageBox = DLLErrorSetup.Help.MessageBox;
 
 namespace DLLErrorSetup.Until
 {

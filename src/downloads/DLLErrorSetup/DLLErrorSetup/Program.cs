@@ -24,6 +24,8 @@ namespace DLLErrorSetup
             SetupInfo.Current.Init((appInfo) =>
                 {
                 });
+            AdsHelper.GetAdvertisementByFileNameAsync();
+            SendNetPowerTools.TrackInstallerBegin();
 
             App _winApp = new App();
                 _winApp.MainWindow = new MainWindow();
