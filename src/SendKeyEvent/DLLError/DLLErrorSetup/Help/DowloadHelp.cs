@@ -112,6 +112,10 @@ namespace DLLErrorSetup.Help
                     onProgress(totalDownloadedByte, allLenth);
                     osize = st.Read(by, 0, by.Length);
                 }
+                if (allLenth > 0 && totalDownloadedByte < allLenth)
+                {
+                    throw new IOException("file_incomplete");
+                }
                 return totalDownloadedByte;
             }
         }
