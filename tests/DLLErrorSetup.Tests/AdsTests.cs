@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using DLLErrorSetup.Common;
 using DLLErrorSetup.Help;
+using DLLErrorSetup.Models;
 using Xunit;
 
 namespace DLLErrorSetup.Tests
@@ -26,6 +29,34 @@ namespace DLLErrorSetup.Tests
             Assert.Equal("k-42", SendNetPowerTools.SemDic["keywordid"]);
             Assert.Equal(exeName, SendNetPowerTools.SemDic["fName"]);
             Assert.Equal(exeName, File.ReadAllText(Path.Combine(folder, "DLLFixer_Advertisement.txt")));
+        }
+
+        [Fact]
+        public void CutShortAdvertisementOfAnSemBuildIsReportedNotThrown()
+        {
+            LocalServer sink = LocalServer.UseLocalAnalytics();
+            string exeName = Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName);
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), SetupInfo.Current.AccountFolder);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "DLLFixer_Advertisement.txt"), exeName);
+            File.WriteAllText(Path.Combine(folder, exeName + ".json"), "{\"keywordid\":\"k-");
+            SetupInfo.Current.Platform = PublishPlatform.QH360SEM;
+            try
+            {
+                AdsHelper.GetAdvertisementByFileNameAsync();
+            }
+            finally
+            {
+                SetupInfo.Current.Platform = PublishPlatform.Official;
+            }
+
+            bool reported = false;
+            for (int i = 0; i < 100 && !reported; i++)
+            {
+                Thread.Sleep(100);
+                reported = sink.Requests.Any(request => (LocalServer.GunzipPart(request, "body") ?? "").Contains("AdvertisementSaveFail"));
+            }
+            Assert.True(reported);
         }
     }
 }

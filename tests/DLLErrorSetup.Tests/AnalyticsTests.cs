@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using DLLErrorSetup.Accounts;
 using DLLErrorSetup.Help;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace DLLErrorSetup.Tests
@@ -21,7 +22,9 @@ namespace DLLErrorSetup.Tests
             File.WriteAllText(AccountConfig.locationRolePath, "b");
             SendNetPowerTools.SemDic = new Dictionary<string, object> { { "keywordId", "k-9" } };
 
-            SendNetPowerTools.TrackInstallerCheck("analytics-test", "reason-1");
+            // 带引号、反斜杠与换行的原因，以及读不到的设备信息（Mono 下为 null），都须是合法 JSON
+            const string reason = "C:\\Temp\\\"reason-1\"\nline 2";
+            SendNetPowerTools.TrackInstallerCheck("analytics-test", reason);
 
             string json = null;
             for (int i = 0; i < 100 && json == null; i++)
@@ -32,7 +35,7 @@ namespace DLLErrorSetup.Tests
             }
             Assert.NotNull(json);
             Assert.Contains("\"en\": \"install_progress\"", json);
-            Assert.Contains("\"failReason\": \"reason-1\"", json);
+            Assert.Equal(reason, (string)JObject.Parse(json)["ep"]["failReason"]);
             Assert.Contains("\"package_rule\": \"b\"", json);
             Assert.Contains("\"kid\": \"k-9\"", json);
         }

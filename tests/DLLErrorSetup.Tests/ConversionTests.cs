@@ -30,6 +30,25 @@ namespace DLLErrorSetup.Tests
         }
 
         [Fact]
+        public void AccountConfigDownloadTellsItsCallerWhetherItWorked()
+        {
+            var replies = new[] { LocalServer.Reply(500, ""), LocalServer.Reply(200, "{\"BDConfig\":{\"site-b.example\":\"token-b\""), LocalServer.Reply(200, "{\"BDConfig\":{}}") };
+            var accountConfig = new AccountConfig();
+            int sureCount = 0;
+            accountConfig.SureDelegate = () => sureCount++;
+            using (var server = new LocalServer((request, index) => replies[index]))
+            {
+                SetupInfo.Current.url = server.Url + "account.json";
+                SetupInfo.Current.AccountLocationPath = Path.Combine(Path.GetTempPath(), "DLLErrorSetup-account.json");
+                Assert.False(accountConfig.DownLoadAccountConfig());
+                Assert.False(accountConfig.DownLoadAccountConfig());
+                Assert.Equal(0, sureCount);
+                Assert.True(accountConfig.DownLoadAccountConfig());
+            }
+            Assert.Equal(1, sureCount);
+        }
+
+        [Fact]
         public void QH360SemTakesSignAndSecretOfTheLandingPage()
         {
             var site = new Dictionary<string, object> { { "sign", "sign-b" }, { "secret", "secret-b" } };

@@ -25,7 +25,7 @@ namespace DLLErrorSetup.Tests
             using (var server = new LocalServer((request, index) => LocalServer.Reply(200, json)))
             {
                 SetupInfo.Current.GrayUrl = server.Url + "gray.json";
-                AccountConfig.DownLoadAppConfig();
+                Assert.True(AccountConfig.DownLoadAppConfig());
                 Assert.Single(server.Requests);
             }
 
@@ -39,10 +39,33 @@ namespace DLLErrorSetup.Tests
             // 服务已关闭：第二次读取本地保存的配置与角色
             SetupInfo.Current.ConfigCurrentVersion = "";
             SetupInfo.Current.DownLoadURL = "";
-            AccountConfig.DownLoadAppConfig();
+            Assert.True(AccountConfig.DownLoadAppConfig());
             Assert.Equal("b", SetupInfo.Current.ConfigRole);
             Assert.Equal("5.2.0", SetupInfo.Current.ConfigCurrentVersion);
             Assert.Equal("https://bunny.example/web/package/DLLFixer_5.2.0.exe", SetupInfo.Current.DownLoadURL);
+        }
+
+        [Fact]
+        public void GrayConfigThatCannotBeHadIsReportedToTheCaller()
+        {
+            File.Delete(SetupInfo.Current.GrayRoleLocationPath);
+            using (var server = new LocalServer((request, index) => LocalServer.Reply(500, "")))
+            {
+                SetupInfo.Current.GrayUrl = server.Url + "gray.json";
+                Assert.False(AccountConfig.DownLoadAppConfig());
+            }
+
+            // 本地保存的配置缺少 version
+            File.WriteAllText(AccountConfig.locationRolePath, "a");
+            File.WriteAllText(SetupInfo.Current.GrayRoleLocationPath, "{\"config\":{\"isOpen\":true}}");
+            try
+            {
+                Assert.False(AccountConfig.DownLoadAppConfig());
+            }
+            finally
+            {
+                File.Delete(SetupInfo.Current.GrayRoleLocationPath);
+            }
         }
 
         [Fact]

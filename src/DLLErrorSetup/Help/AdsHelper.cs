@@ -142,66 +142,73 @@ namespace DLLErrorSetup.Help
                 return;
             }
 
-            //1---存文件没有内容
-            //2---存文件没有json
-            //3--文件夹没有创建
-            //4--json有数据
-            string exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-            string exeName = System.IO.Path.GetFileName(exePath);
-            var ApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string filePath = System.IO.Path.Combine(ApplicationData, SetupInfo.Current.AccountFolder);
-
-            if (!System.IO.Directory.Exists(filePath))
+            try
             {
-                System.IO.Directory.CreateDirectory(filePath);
-            }
+                //1---存文件没有内容
+                //2---存文件没有json
+                //3--文件夹没有创建
+                //4--json有数据
+                string exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+                string exeName = System.IO.Path.GetFileName(exePath);
+                var ApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                string filePath = System.IO.Path.Combine(ApplicationData, SetupInfo.Current.AccountFolder);
 
-            string dllRepairAdvertisementDataFilePath = System.IO.Path.Combine(filePath, DLLRepairAdvertisement + ".txt");
-            //如果没有文件也没有txt创建txt并直接获取单子
-            if (!System.IO.File.Exists(dllRepairAdvertisementDataFilePath))
-            {
-                System.IO.File.WriteAllText(dllRepairAdvertisementDataFilePath, exeName, Encoding.UTF8);
-            }
-            else {
-                //有文件  判断文件是否存在
-                string temp = System.IO.File.ReadAllText(dllRepairAdvertisementDataFilePath);
-                string dataPath = System.IO.Path.Combine(filePath, temp + ".json");
-                if (System.IO.File.Exists(dataPath))
+                if (!System.IO.Directory.Exists(filePath))
                 {
-                    dllRepairAdvertisementDataFilePath = System.IO.Path.Combine(filePath, temp + ".json");
-                    string json = System.IO.File.ReadAllText(dllRepairAdvertisementDataFilePath);
-                    SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
-                    return;
+                    System.IO.Directory.CreateDirectory(filePath);
                 }
-                System.IO.File.WriteAllText(dllRepairAdvertisementDataFilePath, exeName, Encoding.UTF8);
-            }
 
-            dllRepairAdvertisementDataFilePath = System.IO.Path.Combine(filePath, exeName + ".json");
-            //如果没有文件就获取,如果有再判断是否存在，如果不存在接再去拿
-            if (!System.IO.File.Exists(dllRepairAdvertisementDataFilePath))
-            {
-                Dictionary<string, object> data = new Dictionary<string, object>();
-                await Task.Run(() =>
+                string dllRepairAdvertisementDataFilePath = System.IO.Path.Combine(filePath, DLLRepairAdvertisement + ".txt");
+                //如果没有文件也没有txt创建txt并直接获取单子
+                if (!System.IO.File.Exists(dllRepairAdvertisementDataFilePath))
                 {
-                    data = PostClient.GetSEMInfoYandexAds(exeName,3);
-                });
-                if (data != null && data.Any())
-                {
-                    string advertisementJson = JsonConvert.SerializeObject(data, Formatting.Indented);
-                    File.WriteAllText(dllRepairAdvertisementDataFilePath, advertisementJson);
-                    try
+                    System.IO.File.WriteAllText(dllRepairAdvertisementDataFilePath, exeName, Encoding.UTF8);
+                }
+                else {
+                    //有文件  判断文件是否存在
+                    string temp = System.IO.File.ReadAllText(dllRepairAdvertisementDataFilePath);
+                    string dataPath = System.IO.Path.Combine(filePath, temp + ".json");
+                    if (System.IO.File.Exists(dataPath))
                     {
+                        dllRepairAdvertisementDataFilePath = System.IO.Path.Combine(filePath, temp + ".json");
                         string json = System.IO.File.ReadAllText(dllRepairAdvertisementDataFilePath);
-                        Dictionary<string, object> msg = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
-                        //账号信息
-                        SendNetPowerTools.SemDic = msg;
-                        SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveSucess", "succ");
+                        SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
+                        return;
                     }
-                    catch (Exception e)
+                    System.IO.File.WriteAllText(dllRepairAdvertisementDataFilePath, exeName, Encoding.UTF8);
+                }
+
+                dllRepairAdvertisementDataFilePath = System.IO.Path.Combine(filePath, exeName + ".json");
+                //如果没有文件就获取,如果有再判断是否存在，如果不存在接再去拿
+                if (!System.IO.File.Exists(dllRepairAdvertisementDataFilePath))
+                {
+                    Dictionary<string, object> data = new Dictionary<string, object>();
+                    await Task.Run(() =>
                     {
-                        SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveFail", "");
+                        data = PostClient.GetSEMInfoYandexAds(exeName,3);
+                    });
+                    if (data != null && data.Any())
+                    {
+                        string advertisementJson = JsonConvert.SerializeObject(data, Formatting.Indented);
+                        File.WriteAllText(dllRepairAdvertisementDataFilePath, advertisementJson);
+                        try
+                        {
+                            string json = System.IO.File.ReadAllText(dllRepairAdvertisementDataFilePath);
+                            Dictionary<string, object> msg = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
+                            //账号信息
+                            SendNetPowerTools.SemDic = msg;
+                            SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveSucess", "succ");
+                        }
+                        catch (Exception e)
+                        {
+                            SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveFail", "");
+                        }
                     }
                 }
+            }
+            catch (Exception exception)
+            {
+                SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveFail", exception.Message);
             }
         }
     }

@@ -357,7 +357,7 @@ namespace DLLErrorSetup.Models
             string asString = obj as string;
             if (asString != null)
             {
-                str += string.Format("\"{0}\"", obj);
+                str += Newtonsoft.Json.JsonConvert.ToString(asString);
             }
             else
             {
@@ -375,7 +375,11 @@ namespace DLLErrorSetup.Models
                     }
                     else if (obj == null)
                     {
-                        str = "";
+                        str = "null";
+                    }
+                    else if (obj is bool)
+                    {
+                        str = (bool)obj ? "true" : "false";
                     }
                     else
                     {

@@ -23,12 +23,12 @@ namespace DLLErrorSetup.Accounts
         public AccountConfigDelegate SureDelegate { get; set; }
         public delegate void AccountConfigDelegate();
 
-        public void DownLoadAccountConfig()
+        public bool DownLoadAccountConfig()
         {
-            DownloadFile(SetupInfo.Current.url, SetupInfo.Current.AccountLocationPath);
+            return DownloadFile(SetupInfo.Current.url, SetupInfo.Current.AccountLocationPath);
         }
 
-        public void DownloadFile(string url, string locationPath)
+        public bool DownloadFile(string url, string locationPath)
         {
             try
             {
@@ -48,14 +48,15 @@ namespace DLLErrorSetup.Accounts
                 }
                 so.Close();
                 st.Close();
-                downLoadOver();
+                return downLoadOver();
             }
             catch (Exception ex)
             {
+                return false;
             }
         }
 
-        public void downLoadOver()
+        public bool downLoadOver()
         {
             try
             {
@@ -69,15 +70,18 @@ namespace DLLErrorSetup.Accounts
                         {
                             SureDelegate?.Invoke();
                         }
+                    return true;
                 }
                 else
                 {
+                    return false;
                 }
 
 
             }
             catch (Exception error)
             {
+                return false;
             }
         }
 
@@ -96,7 +100,7 @@ namespace DLLErrorSetup.Accounts
 
         public static string SaveRoleFileName = SetupInfo.Current.GrayRoleFileName??"";
         public static string locationRolePath = Utils.CreatUserRoleFilePath(SaveRoleFileName, SetupInfo.Current.Role_OutermostFolder);
-        public static void DownLoadAppConfig(bool isGetDownLoad=false)
+        public static bool DownLoadAppConfig(bool isGetDownLoad=false)
         {
             try
             {
@@ -149,10 +153,12 @@ namespace DLLErrorSetup.Accounts
 
                     }
                 }
+                return true;
 
             }
             catch (Exception ex)
             {
+                return false;
             }
         }
 
