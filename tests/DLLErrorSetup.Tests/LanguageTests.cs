@@ -33,7 +33,7 @@ namespace DLLErrorSetup.Tests
                 src = Path.GetDirectoryName(src.TrimEnd('/', '\\'));
             }
             src = Path.Combine(src, "src");
-            string app = File.ReadAllText(Path.Combine(src, "downloads", "DLLErrorSetup", "DLLErrorSetup", "App.xaml"));
+            string app = File.ReadAllText(Path.Combine(src, "DLLErrorSetup", "App.xaml"));
             XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
             foreach (string culture in cultures)
             {
