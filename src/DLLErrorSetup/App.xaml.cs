@@ -12,7 +12,7 @@ namespace DLLErrorSetup
         public App()
         {
             InitializeComponent();
-            SetupInfo.Current.LoadChangeLanuage();
+            SetupInfo.Current.LoadChangeLanguage();
             SettingService.Instance.LangCode = SetupInfo.Current.LangCode;
             SettingService.Instance.Language = SetupInfo.Current.UICulture_Name;
         }

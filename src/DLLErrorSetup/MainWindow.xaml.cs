@@ -25,7 +25,7 @@ namespace DLLErrorSetup
         public MainWindow()
         {
             InitializeComponent();
-            viewModel.CreatUI();
+            viewModel.CreateUI();
             DataContext = viewModel;
         }
 
@@ -34,7 +34,7 @@ namespace DLLErrorSetup
             if (LanguageBox.SelectedItem is ArchiveLanguage language)
             {
                 viewModel.SelectLanguageCode = language.Language;
-                viewModel.ChangeLangu();
+                viewModel.ChangeLanguage();
                 SettingService.Instance.LangCode = SetupInfo.Current.LangCode;
                 SettingService.Instance.Language = SetupInfo.Current.UICulture_Name;
                 viewModel.ChangeUI();
@@ -52,7 +52,7 @@ namespace DLLErrorSetup
 
             string path = null;
             string failReason = null;
-            bool isSuccess = await Task.Run(() => DowloadHelp.DownloadPackage(ShowProgress, out path, out failReason));
+            bool isSuccess = await Task.Run(() => DownloadHelp.DownloadPackage(ShowProgress, out path, out failReason));
             if (isSuccess)
             {
                 savePath = path;
@@ -90,7 +90,7 @@ namespace DLLErrorSetup
             catch (Exception ex)
             {
                 SendNetPowerTools.TrackInstallerStartFailed(ex.Message);
-                SendNetPowerTools.TrackApplicationStartFaileLocation(savePath, savePath);
+                SendNetPowerTools.TrackApplicationStartFailedLocation(savePath, savePath);
             }
         }
 

@@ -18,8 +18,8 @@ namespace DLLErrorSetup
         [STAThread()]
         private static void Main(string[] args)
         {
-            WindowSingleInstanceHelp wfab = new WindowSingleInstanceHelp();
-            wfab.Startup += (sender, e) =>
+            WindowSingleInstanceHelp singleInstanceHelp = new WindowSingleInstanceHelp();
+            singleInstanceHelp.Startup += (sender, e) =>
             {
             SetupInfo.Current.Init((appInfo) =>
                 {
@@ -32,12 +32,12 @@ namespace DLLErrorSetup
                 _winApp.MainWindow.Show();
                 _winApp.Run();
             };
-            wfab.StartupNextInstance += (sender, e) =>
+            singleInstanceHelp.StartupNextInstance += (sender, e) =>
             {
             TopMostHelp.TopMostWindows();
             };
 
-            wfab.Run(args);
+            singleInstanceHelp.Run(args);
         }
 
     }

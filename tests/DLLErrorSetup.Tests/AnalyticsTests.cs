@@ -18,7 +18,7 @@ namespace DLLErrorSetup.Tests
         {
             LocalServer sink = LocalServer.UseLocalAnalytics();
             // 公共数据只组装一次：清掉之前测试留下的，让本测试的角色文件与 SemDic 生效
-            typeof(AnalysisData).GetField("StanderData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(AnalysisData).GetField("StandardData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             File.WriteAllText(AccountConfig.locationRolePath, "b");
             SendNetPowerTools.SemDic = new Dictionary<string, object> { { "keywordId", "k-9" } };
 

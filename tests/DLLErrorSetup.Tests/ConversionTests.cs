@@ -24,7 +24,7 @@ namespace DLLErrorSetup.Tests
             {
                 SetupInfo.Current.url = server.Url + "account.json";
                 SetupInfo.Current.AccountLocationPath = Path.Combine(Path.GetTempPath(), "DLLErrorSetup-account.json");
-                Assert.True(AccountConfig.CompletDownConfigFile());
+                Assert.True(AccountConfig.CompleteDownConfigFile());
             }
             Assert.Equal("token-b", SetupInfo.Current.config_token);
         }

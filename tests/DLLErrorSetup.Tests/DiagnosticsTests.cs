@@ -19,7 +19,7 @@ namespace DLLErrorSetup.Tests
             typeof(CalrefenDownloadDiagnostics).GetField("geoRequested", flags).SetValue(null, true);
             typeof(CalrefenDownloadDiagnostics).GetField("country", flags).SetValue(null, "CN");
             typeof(CalrefenDownloadDiagnostics).GetField("isp", flags).SetValue(null, "isp-1");
-            string logPath = Utils.CreatUserRoleFilePath("calrefen_download_event.txt", SetupInfo.Current.Role_OutermostFolder);
+            string logPath = Utils.CreateUserRoleFilePath("calrefen_download_event.txt", SetupInfo.Current.Role_OutermostFolder);
             File.Delete(logPath);
             IWebProxy proxy = WebRequest.DefaultWebProxy;
             using (var server = new LocalServer((request, index) => LocalServer.Reply(404, "")))

@@ -11,7 +11,7 @@ namespace DLLErrorSetup.Tests
     public class DownloadTests
     {
         private static readonly byte[] Package = Enumerable.Range(0, 10000).Select(i => (byte)(i % 251)).ToArray();
-        private readonly string savePath = Utils.CreatUserRoleFilePath(SetupInfo.Current.MainProhectName, SetupInfo.Current.InstallerDir);
+        private readonly string savePath = Utils.CreateUserRoleFilePath(SetupInfo.Current.MainProjectName, SetupInfo.Current.InstallerDir);
 
         public DownloadTests()
         {
@@ -43,7 +43,7 @@ namespace DLLErrorSetup.Tests
             using (var aliyun = Serve(200))
             {
                 PointAt(bunny, aliyun);
-                Assert.True(DowloadHelp.DownloadPackage((received, total) => { lastReceived = received; lastTotal = total; }, out string path, out string failReason));
+                Assert.True(DownloadHelp.DownloadPackage((received, total) => { lastReceived = received; lastTotal = total; }, out string path, out string failReason));
                 Assert.Equal(savePath, path);
                 Assert.Single(bunny.Requests);
             }
@@ -61,7 +61,7 @@ namespace DLLErrorSetup.Tests
             using (var aliyun = Serve(-1))
             {
                 PointAt(bunny, aliyun);
-                Assert.False(DowloadHelp.DownloadPackage(null, out string path, out string failReason));
+                Assert.False(DownloadHelp.DownloadPackage(null, out string path, out string failReason));
                 Assert.Single(aliyun.Requests);
                 Assert.NotEmpty(failReason);
             }
@@ -76,7 +76,7 @@ namespace DLLErrorSetup.Tests
             using (var aliyun = Serve(200))
             {
                 PointAt(bunny, aliyun);
-                Assert.True(DowloadHelp.DownloadPackage(null, out string path, out string failReason));
+                Assert.True(DownloadHelp.DownloadPackage(null, out string path, out string failReason));
                 Assert.Empty(aliyun.Requests);
             }
             Assert.False(SetupInfo.Current.HasFallbackToAliyun);

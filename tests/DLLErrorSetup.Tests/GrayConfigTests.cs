@@ -9,7 +9,7 @@ namespace DLLErrorSetup.Tests
 {
     public class GrayConfigTests
     {
-        private static string HostRolePath => Utils.CreatUserRoleFilePath("host_role.txt", SetupInfo.Current.Role_OutermostFolder);
+        private static string HostRolePath => Utils.CreateUserRoleFilePath("host_role.txt", SetupInfo.Current.Role_OutermostFolder);
 
         [Fact]
         public void DownLoadAppConfigPicksRolesKeepsThemAndSetsTheUrls()
@@ -34,7 +34,7 @@ namespace DLLErrorSetup.Tests
             Assert.Equal("https://cdn.example/web/package/DLLFixer_5.2.0.exe", SetupInfo.Current.DownLoadFallbackURL);
             Assert.True(SetupInfo.Current.IsBunnyDownloadRole);
             Assert.Equal("b", File.ReadAllText(AccountConfig.locationRolePath));
-            Assert.Equal("bunny_first", File.ReadAllText(Utils.CreatUserRoleFilePath("host_ab.txt", SetupInfo.Current.Role_OutermostFolder)));
+            Assert.Equal("bunny_first", File.ReadAllText(Utils.CreateUserRoleFilePath("host_ab.txt", SetupInfo.Current.Role_OutermostFolder)));
 
             // 服务已关闭：第二次读取本地保存的配置与角色
             SetupInfo.Current.ConfigCurrentVersion = "";
@@ -79,9 +79,9 @@ namespace DLLErrorSetup.Tests
             };
             for (int i = 0; i < 50; i++)
             {
-                Assert.Equal("b", InstallVersion.configeRoluTraffic(weights, true));
+                Assert.Equal("b", InstallVersion.configRoleTraffic(weights, true));
             }
-            Assert.Equal("a", InstallVersion.configeRoluTraffic(new List<Dictionary<string, string>>(), true));
+            Assert.Equal("a", InstallVersion.configRoleTraffic(new List<Dictionary<string, string>>(), true));
         }
 
         [Theory]

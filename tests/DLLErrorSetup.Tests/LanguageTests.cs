@@ -23,7 +23,7 @@ namespace DLLErrorSetup.Tests
         [Fact]
         public void EachCultureHasItsMergedLangFileAndLanguageListEntry()
         {
-            string[] cultures = SetupInfo.Current.GetLaunageChangeLocationData().Select(lang => lang.Language).ToArray();
+            string[] cultures = SetupInfo.Current.GetLanguageChangeLocationData().Select(lang => lang.Language).ToArray();
             Assert.Equal(18, cultures.Length);
             Assert.Equal(cultures.OrderBy(c => c), SettingService.Instance.LanguageList.Select(lang => lang.RegionCode).OrderBy(c => c));
 

@@ -34,7 +34,7 @@ namespace DLLErrorSetup.Accounts
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                long allLenth = httpWebResponse.ContentLength;
+                long allLength = httpWebResponse.ContentLength;
                 Stream st = httpWebResponse.GetResponseStream();
                 Stream so = new FileStream(locationPath, FileMode.Create);
                 long totalDownloadedByte = 0;
@@ -99,7 +99,7 @@ namespace DLLErrorSetup.Accounts
         }
 
         public static string SaveRoleFileName = SetupInfo.Current.GrayRoleFileName??"";
-        public static string locationRolePath = Utils.CreatUserRoleFilePath(SaveRoleFileName, SetupInfo.Current.Role_OutermostFolder);
+        public static string locationRolePath = Utils.CreateUserRoleFilePath(SaveRoleFileName, SetupInfo.Current.Role_OutermostFolder);
         public static bool DownLoadAppConfig(bool isGetDownLoad=false)
         {
             try
@@ -130,7 +130,7 @@ namespace DLLErrorSetup.Accounts
                 {
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.GrayUrl);
                     HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                    long allLenth = httpWebResponse.ContentLength;
+                    long allLength = httpWebResponse.ContentLength;
                     Stream st = httpWebResponse.GetResponseStream();
                     Stream so = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);
                     long totalDownloadedByte = 0;
@@ -162,13 +162,13 @@ namespace DLLErrorSetup.Accounts
             }
         }
 
-        public static bool CompletDownConfigFile()
+        public static bool CompleteDownConfigFile()
         {
             try
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.url);
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                long allLenth = httpWebResponse.ContentLength;
+                long allLength = httpWebResponse.ContentLength;
                 Stream st = httpWebResponse.GetResponseStream();
                 Stream so = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);
                 long totalDownloadedByte = 0;

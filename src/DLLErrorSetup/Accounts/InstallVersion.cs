@@ -159,7 +159,7 @@ namespace DLLErrorSetup.Accounts
                                     = item.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
                                 editionSet.Add(dataDict);
                             }
-                            traffic = configeRoluTraffic(editionSet,true);
+                            traffic = configRoleTraffic(editionSet,true);
                         }
 
                         Utils.TxtFileOverwrite(AccountConfig.locationRolePath, traffic);
@@ -184,7 +184,7 @@ namespace DLLErrorSetup.Accounts
 
         }
 
-        public static string configeRoluTraffic(List<Dictionary<string, string>> ab_config,bool isDownLinkRule=false)
+        public static string configRoleTraffic(List<Dictionary<string, string>> ab_config,bool isDownLinkRule=false)
         {
             string editionRo = "a";
             try
@@ -268,7 +268,7 @@ namespace DLLErrorSetup.Accounts
                             = item.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
                         editionSet.Add(dataDict);
                     }
-                    hostRule = configeRoluTraffic(editionSet, true);
+                    hostRule = configRoleTraffic(editionSet, true);
                     Utils.TxtFileOverwrite(locationHostRolePath, hostRule);
                 }
             }
@@ -280,7 +280,7 @@ namespace DLLErrorSetup.Accounts
         }
         private static Random random = new Random();
         private const string HostRoleFileName = "host_role.txt";
-        private static string locationHostRolePath = Utils.CreatUserRoleFilePath(HostRoleFileName, SetupInfo.Current.Role_OutermostFolder);
+        private static string locationHostRolePath = Utils.CreateUserRoleFilePath(HostRoleFileName, SetupInfo.Current.Role_OutermostFolder);
         public static float StrToFloat(object FloatString, bool isDownLinkRule=false)
         {
             if (FloatString != null)

@@ -32,7 +32,7 @@ namespace DLLErrorSetup.Common
             GrayUrl = "https://cdn.example/web/SemConfig/DllErrorRepair/DLLFixer-Official-new.json";
             Role_OutermostFolder = "WonderfulDLLFixerConfig";
             Role_InnerFileName = "DLLFixer-Official";
-            MainProhectName = "DllErrorRepairTool.exe";
+            MainProjectName = "DllErrorRepairTool.exe";
             AccountFolder = "WonderfulDLLFixerInstaller";
             SetData();
         }
@@ -41,7 +41,7 @@ namespace DLLErrorSetup.Common
         {
             StaticAppName = AppName;
             GrayRoleFileName = Role_InnerFileName + ".txt";
-            GrayRoleLocationPath = Utils.CreatUserRoleFilePath(Role_InnerFileName + ".json", Role_OutermostFolder);
+            GrayRoleLocationPath = Utils.CreateUserRoleFilePath(Role_InnerFileName + ".json", Role_OutermostFolder);
         }
 
         /// <summary>
@@ -68,13 +68,13 @@ namespace DLLErrorSetup.Common
         /// <summary>
         /// 用于区分相关的应用
         /// </summary>
-        public string SetupIndetifity { get; set; } = "Hai";
+        public string SetupIdentity { get; set; } = "Hai";
 
         private string appIconPath;
         private string accountFileName;
         private string accountFolder;
 
-        public string MainProhectName { get; set; } = "DllErrorRepairTool.exe";
+        public string MainProjectName { get; set; } = "DllErrorRepairTool.exe";
 
         public string AppRegPath { get; set; } = "HKEY_CURRENT_USER\\Software\\Wonderful\\WonderfulDLLRepair";
 
@@ -305,7 +305,7 @@ namespace DLLErrorSetup.Common
                 string folder = string.IsNullOrEmpty(Role_OutermostFolder)
                     ? "WonderfulDLLFixerConfig"
                     : Role_OutermostFolder;
-                string path = Utils.CreatUserRoleFilePath(fileName, folder);
+                string path = Utils.CreateUserRoleFilePath(fileName, folder);
                 File.WriteAllText(path, value ?? "", Encoding.UTF8);
             }
             catch
@@ -318,7 +318,7 @@ namespace DLLErrorSetup.Common
         public string AssociRule = "";
         public string IsDistributeSuc = "";
         public bool IsSend = false;
-        public void LoadChangeLanuage()
+        public void LoadChangeLanguage()
         {
             /*
              目前支持以下18种语言：
@@ -344,7 +344,7 @@ namespace DLLErrorSetup.Common
              */
         }
 
-        public List<ViewModel.ArchiveLanguage> GetLaunageChangeLocationData()
+        public List<ViewModel.ArchiveLanguage> GetLanguageChangeLocationData()
         {
             List<ViewModel.ArchiveLanguage> languages = new List<ViewModel.ArchiveLanguage>{
                  new ViewModel.ArchiveLanguage{ Code ="ar",Language="ar-SA"},

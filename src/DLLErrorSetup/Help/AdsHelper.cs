@@ -158,29 +158,29 @@ namespace DLLErrorSetup.Help
                     System.IO.Directory.CreateDirectory(filePath);
                 }
 
-                string dllRepairAdvertisementDataFilePath = System.IO.Path.Combine(filePath, DLLRepairAdvertisement + ".txt");
+                string advertisementFilePath = System.IO.Path.Combine(filePath, DLLRepairAdvertisement + ".txt");
                 //如果没有文件也没有txt创建txt并直接获取单子
-                if (!System.IO.File.Exists(dllRepairAdvertisementDataFilePath))
+                if (!System.IO.File.Exists(advertisementFilePath))
                 {
-                    System.IO.File.WriteAllText(dllRepairAdvertisementDataFilePath, exeName, Encoding.UTF8);
+                    System.IO.File.WriteAllText(advertisementFilePath, exeName, Encoding.UTF8);
                 }
                 else {
                     //有文件  判断文件是否存在
-                    string temp = System.IO.File.ReadAllText(dllRepairAdvertisementDataFilePath);
-                    string dataPath = System.IO.Path.Combine(filePath, temp + ".json");
+                    string savedExeName = System.IO.File.ReadAllText(advertisementFilePath);
+                    string dataPath = System.IO.Path.Combine(filePath, savedExeName + ".json");
                     if (System.IO.File.Exists(dataPath))
                     {
-                        dllRepairAdvertisementDataFilePath = System.IO.Path.Combine(filePath, temp + ".json");
-                        string json = System.IO.File.ReadAllText(dllRepairAdvertisementDataFilePath);
+                        advertisementFilePath = System.IO.Path.Combine(filePath, savedExeName + ".json");
+                        string json = System.IO.File.ReadAllText(advertisementFilePath);
                         SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
                         return;
                     }
-                    System.IO.File.WriteAllText(dllRepairAdvertisementDataFilePath, exeName, Encoding.UTF8);
+                    System.IO.File.WriteAllText(advertisementFilePath, exeName, Encoding.UTF8);
                 }
 
-                dllRepairAdvertisementDataFilePath = System.IO.Path.Combine(filePath, exeName + ".json");
+                advertisementFilePath = System.IO.Path.Combine(filePath, exeName + ".json");
                 //如果没有文件就获取,如果有再判断是否存在，如果不存在接再去拿
-                if (!System.IO.File.Exists(dllRepairAdvertisementDataFilePath))
+                if (!System.IO.File.Exists(advertisementFilePath))
                 {
                     Dictionary<string, object> data = new Dictionary<string, object>();
                     await Task.Run(() =>
@@ -190,10 +190,10 @@ namespace DLLErrorSetup.Help
                     if (data != null && data.Any())
                     {
                         string advertisementJson = JsonConvert.SerializeObject(data, Formatting.Indented);
-                        File.WriteAllText(dllRepairAdvertisementDataFilePath, advertisementJson);
+                        File.WriteAllText(advertisementFilePath, advertisementJson);
                         try
                         {
-                            string json = System.IO.File.ReadAllText(dllRepairAdvertisementDataFilePath);
+                            string json = System.IO.File.ReadAllText(advertisementFilePath);
                             Dictionary<string, object> msg = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
                             //账号信息
                             SendNetPowerTools.SemDic = msg;

@@ -21,15 +21,15 @@ namespace DLLErrorSetup.Help
         private static string AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
         private static string SessionID = Guid.NewGuid().ToString();
         public static string AppChannelName = SetupInfo.Current.Platform.ToString();
-        private static int TotalEvnetCount = 0;
-        static Dictionary<string, object> StanderData;
+        private static int TotalEventCount = 0;
+        static Dictionary<string, object> StandardData;
         public static Dictionary<string, object> GetAnalysisData(string eventName, Dictionary<string, object> eventParams)
         {
-            TotalEvnetCount++;
+            TotalEventCount++;
 
             eventParams.Add("active_tag", "yes");
-            eventParams.Add("totalCount", TotalEvnetCount.ToString());
-            Dictionary<string, object> data = new Dictionary<string, object>(GetStanderData());
+            eventParams.Add("totalCount", TotalEventCount.ToString());
+            Dictionary<string, object> data = new Dictionary<string, object>(GetStandardData());
 
             //s:String 事件会话标识
             data.Add("s", SessionID);
@@ -42,9 +42,9 @@ namespace DLLErrorSetup.Help
             data.Add("ep", eventParams);
             return data;
         }
-        private static Dictionary<string, object> GetStanderData()
+        private static Dictionary<string, object> GetStandardData()
         {
-            if (StanderData == null)
+            if (StandardData == null)
             {
                 Dictionary<string, object> data = new Dictionary<string, object>();
                 //u:Object 用户信息对象
@@ -60,10 +60,10 @@ namespace DLLErrorSetup.Help
                 //g:Object 地理位置对象
 
                 data.Add("g", GetGeoInfoData());
-                StanderData = data;
+                StandardData = data;
             }
             AddUserKid();
-            return StanderData;
+            return StandardData;
         }
         private static Dictionary<string, object> GetAppInfoData()
         {
@@ -161,7 +161,7 @@ namespace DLLErrorSetup.Help
         {
             try
             {
-                StanderData.TryGetValue("u", out object uValue);
+                StandardData.TryGetValue("u", out object uValue);
                 var jso = (Dictionary<string, object>)uValue;
                 AddOfficialFileNameToUserInfo(jso);
 
@@ -180,7 +180,7 @@ namespace DLLErrorSetup.Help
 
                 try
                 {
-                    string abPath = Until.Utils.CreatUserRoleFilePath("host_ab.txt", SetupInfo.Current.Role_OutermostFolder);
+                    string abPath = Until.Utils.CreateUserRoleFilePath("host_ab.txt", SetupInfo.Current.Role_OutermostFolder);
                     string hostAb = File.ReadAllText(abPath, System.Text.Encoding.UTF8);
                     if (!string.IsNullOrEmpty(hostAb) && !jso.ContainsKey("host_ab"))
                     {
@@ -226,20 +226,20 @@ namespace DLLErrorSetup.Help
                             jso.Add("fName", ClipStringToShort(SendNetPowerTools.SemDic["fName"]));
                         }
                     }
-                    StanderData.Remove("u");
-                    StanderData.Add("u", jso);
+                    StandardData.Remove("u");
+                    StandardData.Add("u", jso);
                 }
 
-                var isCHange = false;
+                var isChange = false;
                 if (!string.IsNullOrEmpty(SetupInfo.Current.BunnyHostResult) && !jso.ContainsKey("host_fail"))
                 {
                     jso.Add("host_fail", ClipStringToShort(SetupInfo.Current.BunnyHostResult));
-                    isCHange = true;
+                    isChange = true;
                 }
-                if (isCHange)
+                if (isChange)
                 {
-                    StanderData.Remove("u");
-                    StanderData.Add("u", jso);
+                    StandardData.Remove("u");
+                    StandardData.Add("u", jso);
                 }
             }
             catch (Exception ex)
@@ -297,7 +297,7 @@ namespace DLLErrorSetup.Help
             return destString;
         }
 
-        public static string ChnageChannelVersionCode(string versionCode)
+        public static string ChangeChannelVersionCode(string versionCode)
         {
             try
             {

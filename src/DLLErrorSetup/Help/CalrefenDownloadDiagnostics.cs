@@ -198,7 +198,7 @@ namespace DLLErrorSetup.Help
         {
             try
             {
-                string logPath = Utils.CreatUserRoleFilePath("calrefen_download_event.txt", SetupInfo.Current.Role_OutermostFolder);
+                string logPath = Utils.CreateUserRoleFilePath("calrefen_download_event.txt", SetupInfo.Current.Role_OutermostFolder);
                 string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}\tstatue={1}\tFionMsg={2}", DateTime.Now, statue, fionMsg);
                 File.AppendAllText(logPath, line + Environment.NewLine, Encoding.UTF8);
             }

@@ -8,7 +8,7 @@ namespace DLLErrorSetup.Help
 {
 	public class LanguageHelper
 	{
-		public static List<string> InneterLanguagesList = new List<string>()
+		public static List<string> InnerLanguagesList = new List<string>()
 		{
 		  "vi-VN",
 		  "tr-TR",
@@ -64,7 +64,7 @@ namespace DLLErrorSetup.Help
 						}
 						return langName;
 					}
-					return InneterLanguagesList.FirstOrDefault(code => code.Split('-')[0] == langCode) ?? "en-US";
+					return InnerLanguagesList.FirstOrDefault(code => code.Split('-')[0] == langCode) ?? "en-US";
 				}
 				return langName;
 			}

@@ -288,8 +288,8 @@ namespace DLLErrorSetup.Help
                         macAddress = BitConverter.ToString(nif.GetPhysicalAddress().GetAddressBytes()).Replace("-", ":");
                         if (!string.IsNullOrEmpty(macAddress))
                         {
-                            string macDetal = macAddress.Replace(":", "").Substring(0, 6);
-                            if (!invalidMacPrefixes.Contains(macDetal))
+                            string macPrefix = macAddress.Replace(":", "").Substring(0, 6);
+                            if (!invalidMacPrefixes.Contains(macPrefix))
                             {
                                 break;
                             }

@@ -13,7 +13,7 @@ namespace DLLErrorSetup.Help
         /// </summary>
         /// <param name="savePath">主项目保存路径</param>
         /// <param name="runPath">主项目运行路径</param>
-        public static void TrackApplicationStartFaileLocation(string savePath, string runPath)
+        public static void TrackApplicationStartFailedLocation(string savePath, string runPath)
         {
             try
             {
@@ -161,7 +161,7 @@ namespace DLLErrorSetup.Help
         /// <summary>
         /// kid获取成功
         /// </summary>
-        public static void TrackKidDownComplet(bool isKid, string kids="")
+        public static void TrackKidDownComplete(bool isKid, string kids="")
         {
             RecordInstallerStep("kid获取", isKid ? kids : "未获取到kid");
         }

@@ -119,18 +119,18 @@ namespace DLLErrorSetup.Help
                 }
 
                 var current = Application.Current;
-                List<ResourceDictionary> cultureDictionarys = new List<ResourceDictionary>();
+                List<ResourceDictionary> cultureDictionaries = new List<ResourceDictionary>();
                 foreach (var dict in current.Resources.MergedDictionaries)
                 {
-                    cultureDictionarys.Add(dict);
+                    cultureDictionaries.Add(dict);
                 }
                 var requestedCulture = $@"pack://application:,,,/DLLErrorSetup;component/Lang/{_language}.xaml";
 
-                ResourceDictionary resourceDictionary = cultureDictionarys.FirstOrDefault(d => d.Source.OriginalString.Equals(requestedCulture));
+                ResourceDictionary resourceDictionary = cultureDictionaries.FirstOrDefault(d => d.Source.OriginalString.Equals(requestedCulture));
                 if (resourceDictionary == null)
                 {
                     requestedCulture = @"pack://application:,,,/DLLErrorSetup;component/Lang/en-US.xaml";
-                    resourceDictionary = cultureDictionarys.FirstOrDefault(d => d.Source.OriginalString.Equals(requestedCulture));
+                    resourceDictionary = cultureDictionaries.FirstOrDefault(d => d.Source.OriginalString.Equals(requestedCulture));
 
                 }
                 current.Resources.MergedDictionaries.Remove(resourceDictionary);

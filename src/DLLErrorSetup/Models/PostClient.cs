@@ -500,13 +500,13 @@ namespace DLLErrorSetup.Models
         }
 
         //将程序中的token和sign存到本地
-        public static void configPostPreporty()
+        public static void configPostProperty()
         {
             try
             {
                 var platformType = SetupInfo.Current.Platform.ToString();
                 if (platformType.Equals("QH360SEM")) {
-                    string dataPath = GetSaveConfigFilePatg("QH360");
+                    string dataPath = GetSaveConfigFilePath("QH360");
                     Dictionary<string, object> dict = new Dictionary<string, object>();
                     dict.Add("sign",SetupInfo.Current.config_sign);
                     dict.Add("secret",SetupInfo.Current.config_secret);
@@ -518,7 +518,7 @@ namespace DLLErrorSetup.Models
                     if (!string.IsNullOrEmpty(SetupInfo.Current.config_token))
                     {
                         token = SetupInfo.Current.config_token;
-                        string dataPath = GetSaveConfigFilePatg("token");
+                        string dataPath = GetSaveConfigFilePath("token");
                         System.IO.File.WriteAllText(dataPath, token, Encoding.UTF8);
                     }
                 }
@@ -528,7 +528,7 @@ namespace DLLErrorSetup.Models
 
         //获取存储配置的文件地址
 
-        public static string GetSaveConfigFilePatg(string fileName){
+        public static string GetSaveConfigFilePath(string fileName){
             try
             {
                 var ApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);

@@ -9,15 +9,15 @@ namespace DLLErrorSetup.Until
 {
     public  class Utils
     {
-        public static string CreatUserRoleFilePath(string fileName, string directoryName)//创建配置文件
+        public static string CreateUserRoleFilePath(string fileName, string directoryName)//创建配置文件
         {
             string rootPath = CreateFileDirectoryIfNeed(directoryName);
             if (string.IsNullOrEmpty(fileName))
             {
                 return "";
             }
-            string flie = Path.Combine(rootPath, fileName);
-            return flie;
+            string file = Path.Combine(rootPath, fileName);
+            return file;
         }
         public static string CreateFileDirectoryIfNeed(string directoryName)
         {
@@ -44,10 +44,10 @@ namespace DLLErrorSetup.Until
             var rootFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             return rootFolder;
         }
-        public static void TxtFileOverwrite(string filePath, string txtConteng)//TXT添加覆盖原文件内容
+        public static void TxtFileOverwrite(string filePath, string txtContent)//TXT添加覆盖原文件内容
         {
             FileStream fs = new FileStream(filePath,FileMode.Create);    //定义一个FileStream对象fs
-            byte[] data = Encoding.Default.GetBytes(txtConteng);    //定义一个字节数组用于将要输入文件中的字符串转换成字节序列
+            byte[] data = Encoding.Default.GetBytes(txtContent);    //定义一个字节数组用于将要输入文件中的字符串转换成字节序列
             fs.Write(data, 0, data.Length);    //开始写入
             fs.Flush();    //清空缓冲区
             fs.Close();    //关闭文件对象

@@ -94,7 +94,7 @@ namespace DLLErrorSetup.ViewModel
             TitleName = titleName + " " + titleApp + " V" + SetupInfo.Current.ConfigCurrentVersion;
         }
 
-        public void CreatUI()
+        public void CreateUI()
         {
             ArchiveLanguages = new ObservableCollection<ArchiveLanguage>
             {
@@ -197,7 +197,7 @@ namespace DLLErrorSetup.ViewModel
             UICulture_Name = SetupInfo.Current.UICulture_Name;
             LangCode = SetupInfo.Current.LangCode;
         }
-        public void ChangeLangu()
+        public void ChangeLanguage()
         {
             try
             {

@@ -9,9 +9,9 @@ using DLLErrorSetup.Until;
 
 namespace DLLErrorSetup.Help
 {
-    public class DowloadHelp
+    public class DownloadHelp
     {
-        private static async Task<string> GetDowloadJson( string exeName)
+        private static async Task<string> GetDownloadJson( string exeName)
         {
             string baseUrl = "https://sem.example/";
             string endpoint = "pull/record/getDownloadUrl";
@@ -25,13 +25,13 @@ namespace DLLErrorSetup.Help
 
             return apiResponse;
         }
-        public static DownloaDataModel  GetDowloadData(string packageName)
+        public static DownloadDataModel  GetDownloadData(string packageName)
         {            
            return Task.Run(async () =>
             {
-                string json = await GetDowloadJson(packageName);
+                string json = await GetDownloadJson(packageName);
                 var jsonSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                return jsonSerializer.Deserialize<Help.DownloaDataModel>(json);
+                return jsonSerializer.Deserialize<Help.DownloadDataModel>(json);
             }
             ).Result;
         }
@@ -43,7 +43,7 @@ namespace DLLErrorSetup.Help
         public static bool DownloadPackage(Action<long, long> onProgress, out string savePath, out string failReason)
         {
             failReason = "";
-            savePath = Utils.CreatUserRoleFilePath(SetupInfo.Current.MainProhectName, SetupInfo.Current.InstallerDir);
+            savePath = Utils.CreateUserRoleFilePath(SetupInfo.Current.MainProjectName, SetupInfo.Current.InstallerDir);
             if (File.Exists(savePath) && Utils.IsOccupied(savePath))
             {
                 failReason = "文件被占用：" + savePath;
@@ -101,7 +101,7 @@ namespace DLLErrorSetup.Help
             using (Stream st = httpWebResponse.GetResponseStream())
             using (Stream so = new FileStream(locationPath, FileMode.Create))
             {
-                long allLenth = httpWebResponse.ContentLength;
+                long allLength = httpWebResponse.ContentLength;
                 long totalDownloadedByte = 0;
                 byte[] by = new byte[1024 * 2];
                 int osize = st.Read(by, 0, by.Length);
@@ -109,10 +109,10 @@ namespace DLLErrorSetup.Help
                 {
                     totalDownloadedByte = osize + totalDownloadedByte;
                     so.Write(by, 0, osize);
-                    onProgress(totalDownloadedByte, allLenth);
+                    onProgress(totalDownloadedByte, allLength);
                     osize = st.Read(by, 0, by.Length);
                 }
-                if (allLenth > 0 && totalDownloadedByte < allLenth)
+                if (allLength > 0 && totalDownloadedByte < allLength)
                 {
                     throw new IOException("file_incomplete");
                 }
@@ -121,7 +121,7 @@ namespace DLLErrorSetup.Help
         }
     }
 
-    public class  DownloaDataModel
+    public class  DownloadDataModel
     {
         public bool Succ { get; set; }
         public int StatusCode { get; set; }
