@@ -34,15 +34,12 @@ namespace DLLErrorSetup.Accounts
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                long allLength = httpWebResponse.ContentLength;
                 Stream st = httpWebResponse.GetResponseStream();
                 Stream so = new FileStream(locationPath, FileMode.Create);
-                long totalDownloadedByte = 0;
                 byte[] by = new byte[1024*2];
                 int osize = st.Read(by, 0, by.Length);
                 while (osize > 0)
                 {
-                    totalDownloadedByte = osize + totalDownloadedByte;
                     so.Write(by, 0, osize);
                     osize = st.Read(by, 0, by.Length);
                 }
@@ -66,10 +63,7 @@ namespace DLLErrorSetup.Accounts
                     Dictionary<string, object> dits = JsonToDictionary(myJsonStr);
                     SetupInfo.Current.config_dic = dits;
                     PostClient.SetTokenOrSign();
-                    if (SureDelegate!=null)
-                        {
-                            SureDelegate?.Invoke();
-                        }
+                    SureDelegate?.Invoke();
                     return true;
                 }
                 else
@@ -130,15 +124,12 @@ namespace DLLErrorSetup.Accounts
                 {
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.GrayUrl);
                     HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                    long allLength = httpWebResponse.ContentLength;
                     Stream st = httpWebResponse.GetResponseStream();
                     Stream so = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);
-                    long totalDownloadedByte = 0;
                     byte[] by = new byte[1024*2];
                     int osize = st.Read(by, 0, by.Length);
                     while (osize > 0)
                     {
-                        totalDownloadedByte = osize + totalDownloadedByte;
                         so.Write(by, 0, osize);
                         osize = st.Read(by, 0, by.Length);
                     }
@@ -168,15 +159,12 @@ namespace DLLErrorSetup.Accounts
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.url);
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                long allLength = httpWebResponse.ContentLength;
                 Stream st = httpWebResponse.GetResponseStream();
                 Stream so = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);
-                long totalDownloadedByte = 0;
                 byte[] by = new byte[1024*2];
                 int osize = st.Read(by, 0, by.Length);
                 while (osize > 0)
                 {
-                    totalDownloadedByte = osize + totalDownloadedByte;
                     so.Write(by, 0, osize);
                     osize = st.Read(by, 0, by.Length);
                 }

@@ -149,7 +149,6 @@ namespace DLLErrorSetup.Accounts
                         else
                         {
 
-                            object objArr = configDic["ab_config"];
                             ArrayList objvers = (ArrayList)configDic["ab_config"];
                             List<Dictionary<string, string>> editionSet = new List<Dictionary<string, string>>();
                             foreach (var items in objvers)

@@ -54,7 +54,7 @@ namespace DLLErrorSetup.Help
                 //d:Object 设备信息对象
                 data.Add("d", GetDeviceInfoData());
                 //id:String 设备编号
-                data.Add("id", Convert.ToBase64String((LocalInfoReader.Instance.MACAddress + AppName).Select(v=>(byte)((Int16)v)).ToArray()));
+                data.Add("id", Convert.ToBase64String((LocalInfoReader.Instance.MACAddress + AppName).Select(v=>(byte)v).ToArray()));
                 //c:String 推广渠道
                 data.Add("c", AppChannelName);
                 //g:Object 地理位置对象
@@ -180,7 +180,7 @@ namespace DLLErrorSetup.Help
 
                 try
                 {
-                    string abPath = Until.Utils.CreateUserRoleFilePath("host_ab.txt", SetupInfo.Current.Role_OutermostFolder);
+                    string abPath = Utils.CreateUserRoleFilePath("host_ab.txt", SetupInfo.Current.Role_OutermostFolder);
                     string hostAb = File.ReadAllText(abPath, System.Text.Encoding.UTF8);
                     if (!string.IsNullOrEmpty(hostAb) && !jso.ContainsKey("host_ab"))
                     {

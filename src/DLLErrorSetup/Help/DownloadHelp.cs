@@ -31,7 +31,7 @@ namespace DLLErrorSetup.Help
             {
                 string json = await GetDownloadJson(packageName);
                 var jsonSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                return jsonSerializer.Deserialize<Help.DownloadDataModel>(json);
+                return jsonSerializer.Deserialize<DownloadDataModel>(json);
             }
             ).Result;
         }

@@ -135,8 +135,6 @@ namespace DLLErrorSetup.Help
 
         private void ReadInfo()
         {
-            var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-
             var manufacturer = ReadByWMI<string>("root\\cimv2", "Win32_Computersystem", "Manufacturer");
             var model = ReadByWMI<string>("root\\cimv2", "Win32_Computersystem", "Model");
             var totalMemory = ReadByWMI<UInt64>("root\\cimv2", "Win32_Computersystem", "TotalPhysicalMemory");
@@ -232,8 +230,6 @@ namespace DLLErrorSetup.Help
         {
             try
             {
-                string curMachineGuid = string.Empty;
-                string machineGuid = string.Empty;
                 RegistryKey localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                 RegistryKey localKey32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 

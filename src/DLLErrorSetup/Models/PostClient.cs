@@ -226,7 +226,6 @@ namespace DLLErrorSetup.Models
             try
             {
                 // 将参数拼接转换成json格式，使用GZip压缩后，使用multipart/form-data形式发送至WM服务器
-                string failReason = PostClient.ToJson(data);
                 var result = await HttpPostMultipartFormData(WMAPI,ToJson(data),"body");
                 return result;
             }
@@ -299,8 +298,7 @@ namespace DLLErrorSetup.Models
             request.Method = "POST";
             byte[] postData = System.Text.Encoding.UTF8.GetBytes(jsonStr);
             request.ContentType = "application/json";
-            int length = postData.Length;
-            request.ContentLength = length;
+            request.ContentLength = postData.Length;
             Stream requestStream = request.GetRequestStream();
             requestStream.Write(postData, 0, postData.Length);
             requestStream.Close();
@@ -416,7 +414,7 @@ namespace DLLErrorSetup.Models
             }
             else
             {
-                byte[] rawData = System.Text.Encoding.UTF8.GetBytes(rawString.ToString());
+                byte[] rawData = System.Text.Encoding.UTF8.GetBytes(rawString);
                 return Compress(rawData);
             }
         }
@@ -471,8 +469,7 @@ namespace DLLErrorSetup.Models
                 request.Headers["App-Sign"] = md5Str;
                 byte[] postData = Encoding.UTF8.GetBytes(httpStr);
                 request.ContentType = "application/json";
-                int length = postData.Length;
-                request.ContentLength = length;
+                request.ContentLength = postData.Length;
                 Stream requestStream = request.GetRequestStream();
                 requestStream.Write(postData, 0, postData.Length);
                 requestStream.Close();

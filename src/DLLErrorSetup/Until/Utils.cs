@@ -16,8 +16,7 @@ namespace DLLErrorSetup.Until
             {
                 return "";
             }
-            string file = Path.Combine(rootPath, fileName);
-            return file;
+            return Path.Combine(rootPath, fileName);
         }
         public static string CreateFileDirectoryIfNeed(string directoryName)
         {

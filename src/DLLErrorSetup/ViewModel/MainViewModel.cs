@@ -46,7 +46,7 @@ namespace DLLErrorSetup.ViewModel
 
         public bool IsStartDown { get; set; } = false;
 
-        private string iconTitle = LanguageHelper.GetValue("Title").ToString();
+        private string iconTitle = LanguageHelper.GetValue("Title");
         public string IconTitle
         {
             get => iconTitle;
@@ -83,8 +83,8 @@ namespace DLLErrorSetup.ViewModel
         public void ChangeUI()
         {
 
-            string titleName = LanguageHelper.GetValue("Title_Instal").ToString();
-            string titleApp = LanguageHelper.GetValue("Title").ToString();
+            string titleName = LanguageHelper.GetValue("Title_Instal");
+            string titleApp = LanguageHelper.GetValue("Title");
             if (SetupInfo.Current.Platform == PublishPlatform.Official)
             {
                 titleApp = SetupInfo.Current.AppName;
@@ -207,10 +207,6 @@ namespace DLLErrorSetup.ViewModel
                     SetupInfo.Current.UICulture_Name = SelectLanguageCode;
                     string codeKey = ArchiveLanguages.Where(lang => lang.Language == SelectLanguageCode).Select(lang => lang.Code).FirstOrDefault();
                     SetupInfo.Current.LangCode = codeKey;
-                }
-                else
-                {
-
                 }
 
 
