@@ -49,13 +49,13 @@ namespace DLLErrorSetup.Accounts
                 string selectedHost = GetDownloadHost(versionDic, ruleStr, hostDic, hostRule, out downloadHostRole);
                 SetupInfo.Current.DownloadCdnRole = downloadHostRole;
                 SetupInfo.Current.DownloadCdnHost = string.IsNullOrWhiteSpace(selectedHost)
-                    ? "https://cdn.example"
+                    ? SetupInfo.AliyunPackageHost
                     : selectedHost.TrimEnd('/');
                 SetupInfo.Current.IsBunnyDownloadRole = !IsAliyunHost(SetupInfo.Current.DownloadCdnHost);
                 SetupInfo.Current.HasFallbackToAliyun = false;
                 SetupInfo.Current.BunnyFirstDownloadReported = false;
                 SetupInfo.Current.BunnyHostResult = "";
-                SetupInfo.Current.DownLoadFallbackURL = BuildPackageUrl("https://cdn.example", fileName);
+                SetupInfo.Current.DownLoadFallbackURL = BuildPackageUrl(SetupInfo.AliyunPackageHost, fileName);
 
                 if (string.IsNullOrWhiteSpace(selectedHost))
                 {
@@ -122,7 +122,7 @@ namespace DLLErrorSetup.Accounts
                 Uri uriResult;
                 Uri aliyunUri;
                 return Uri.TryCreate(host, UriKind.Absolute, out uriResult)
-                    && Uri.TryCreate("https://cdn.example", UriKind.Absolute, out aliyunUri)
+                    && Uri.TryCreate(SetupInfo.AliyunPackageHost, UriKind.Absolute, out aliyunUri)
                     && string.Equals(uriResult.Host, aliyunUri.Host, StringComparison.OrdinalIgnoreCase);
             }
             catch

@@ -147,7 +147,7 @@ namespace DLLErrorSetup.Common
             }
         }
 
-        public string DownloadCdnHost { get; set; } = "https://cdn.example";
+        public string DownloadCdnHost { get; set; } = AliyunPackageHost;
 
         /// <summary>
         /// 灰度地址
