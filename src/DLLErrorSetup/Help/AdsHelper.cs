@@ -170,8 +170,7 @@ namespace DLLErrorSetup.Help
                     string dataPath = System.IO.Path.Combine(filePath, savedExeName + ".json");
                     if (System.IO.File.Exists(dataPath))
                     {
-                        advertisementFilePath = System.IO.Path.Combine(filePath, savedExeName + ".json");
-                        string json = System.IO.File.ReadAllText(advertisementFilePath);
+                        string json = System.IO.File.ReadAllText(dataPath);
                         SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
                         return;
                     }
