@@ -65,6 +65,8 @@ namespace DLLErrorSetup
                 SendNetPowerTools.TrackInstallerInstalledFailed(failReason);
                 viewModel.IsStartDown = false;
                 state = StateEnum.Ready;
+                DownloadProgress.Visibility = Visibility.Collapsed;
+                ProgressText.Visibility = Visibility.Collapsed;
                 InstallButton.Visibility = Visibility.Visible;
             }
         }

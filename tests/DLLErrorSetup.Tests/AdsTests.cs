@@ -32,6 +32,29 @@ namespace DLLErrorSetup.Tests
         }
 
         [Fact]
+        public void CachedAdvertisementOfAnSemBuildLoadsAndKeepsItsPath()
+        {
+            string exeName = Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName);
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), SetupInfo.Current.AccountFolder);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "DLLFixer_Advertisement.txt"), exeName);
+            File.WriteAllText(Path.Combine(folder, exeName + ".json"), "{\"keywordid\":\"k-8\"}");
+            AdsHelper.dllRepairAdvertisementDataFilePath = null;
+            SetupInfo.Current.Platform = PublishPlatform.QH360SEM;
+            try
+            {
+                AdsHelper.GetAdvertisementByFileNameAsync();
+            }
+            finally
+            {
+                SetupInfo.Current.Platform = PublishPlatform.Official;
+            }
+
+            Assert.Equal("k-8", SendNetPowerTools.SemDic["keywordid"]);
+            Assert.Equal(Path.Combine(folder, exeName + ".json"), AdsHelper.dllRepairAdvertisementDataFilePath);
+        }
+
+        [Fact]
         public void CutShortAdvertisementOfAnSemBuildIsReportedNotThrown()
         {
             LocalServer sink = LocalServer.UseLocalAnalytics();

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using DLLErrorSetup.Accounts;
+using DLLErrorSetup.Common;
 using DLLErrorSetup.Help;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -38,6 +39,36 @@ namespace DLLErrorSetup.Tests
             Assert.Equal(reason, (string)JObject.Parse(json)["ep"]["failReason"]);
             Assert.Contains("\"package_rule\": \"b\"", json);
             Assert.Contains("\"kid\": \"k-9\"", json);
+        }
+
+        [Fact]
+        public void EveryEventOfAnAdWithoutKeywordCarriesTheHostFailureAndClipsTo500()
+        {
+            LocalServer sink = LocalServer.UseLocalAnalytics();
+            typeof(AnalysisData).GetField("StandardData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            SendNetPowerTools.SemDic = new Dictionary<string, object> { { "groupid", "g-3" } };
+            SendNetPowerTools.TrackInstallerCheck("analytics-first", "");
+            SetupInfo.Current.BunnyHostResult = "bunny.example";
+            try
+            {
+                SendNetPowerTools.TrackInstallerCheck("analytics-second", new string('x', 600));
+            }
+            finally
+            {
+                SetupInfo.Current.BunnyHostResult = "";
+            }
+
+            JObject second = null;
+            for (int i = 0; i < 100 && second == null; i++)
+            {
+                Thread.Sleep(100);
+                string json = sink.Requests.Select(request => LocalServer.GunzipPart(request, "body"))
+                    .FirstOrDefault(text => text != null && text.Contains("\"state\": \"analytics-second\""));
+                second = json == null ? null : JObject.Parse(json);
+            }
+            Assert.NotNull(second);
+            Assert.Equal("bunny.example", (string)second["u"]["host_fail"]);
+            Assert.Equal(500, ((string)second["ep"]["failReason"]).Length);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using DLLErrorSetup.Help;
 using Xunit;
@@ -26,6 +27,18 @@ namespace DLLErrorSetup.Tests
                 Assert.Equal("second", await new ApiHelper(server.Url).RetryHttpGetAsync("api", new { id = 1 }, 3));
                 Assert.Equal(2, server.Requests.Count);
             }
+        }
+
+        [Fact]
+        public async Task RetryHttpGetAsyncThatNeverAnswersKeepsTheCause()
+        {
+            string url;
+            using (var server = new LocalServer((request, index) => LocalServer.Reply(200, "")))
+            {
+                url = server.Url;
+            }
+            var error = await Assert.ThrowsAsync<HttpRequestException>(() => new ApiHelper(url).RetryHttpGetAsync("api", new { id = 1 }, 1));
+            Assert.NotNull(error.InnerException?.InnerException);
         }
     }
 }

@@ -1,5 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
 using DLLErrorSetup.Accounts;
 using DLLErrorSetup.Common;
 using DLLErrorSetup.Help;
@@ -46,6 +50,43 @@ namespace DLLErrorSetup.Tests
                 Assert.True(accountConfig.DownLoadAccountConfig());
             }
             Assert.Equal(1, sureCount);
+        }
+
+        [Fact]
+        public void ConversionThatCannotBeSentIsReportedWithItsOwnError()
+        {
+            string url;
+            using (var server = new LocalServer((request, index) => LocalServer.Reply(200, "")))
+            {
+                url = server.Url;
+            }
+            typeof(PostClient).GetField("QHApi", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, url);
+            SendNetPowerTools.SemDic["qhclickid"] = "click-1";
+            SetupInfo.Current.Platform = PublishPlatform.QH360SEM;
+            try
+            {
+                Assert.Contains("WebException", PostClient.SendEventToBaidu("", BDConvertType.Install));
+            }
+            finally
+            {
+                SetupInfo.Current.Platform = PublishPlatform.Official;
+            }
+
+            // 连不上、收下请求却不应答：报出原来的 WebException，而不是空引用
+            var error = Record.Exception(() => typeof(PostClient).GetMethod("HTTPGetNormal", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { url }));
+            Assert.IsType<WebException>(error.InnerException);
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient client = silent.AcceptTcpClient())
+                {
+                    client.GetStream().Read(new byte[65536], 0, 65536);
+                }
+            });
+            typeof(PostClient).GetField("baiduAPI", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/");
+            Assert.Contains("WebException", PostClient.SendEventToBaidu("", BDConvertType.Install));
+            silent.Stop();
         }
 
         [Fact]

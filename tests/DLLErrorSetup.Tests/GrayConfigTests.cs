@@ -55,11 +55,16 @@ namespace DLLErrorSetup.Tests
                 Assert.False(AccountConfig.DownLoadAppConfig());
             }
 
-            // 本地保存的配置缺少 version
+            // 本地保存的配置缺少 version，角色已存或新选；或所存角色不在 version 中
             File.WriteAllText(AccountConfig.locationRolePath, "a");
-            File.WriteAllText(SetupInfo.Current.GrayRoleLocationPath, "{\"config\":{\"isOpen\":true}}");
+            File.WriteAllText(SetupInfo.Current.GrayRoleLocationPath, "{\"config\":{\"isOpen\":true,\"ab_config\":[{\"a\":\"1\"}]}}");
             try
             {
+                Assert.False(AccountConfig.DownLoadAppConfig());
+                File.Delete(AccountConfig.locationRolePath);
+                Assert.False(AccountConfig.DownLoadAppConfig());
+                File.WriteAllText(AccountConfig.locationRolePath, "c");
+                File.WriteAllText(SetupInfo.Current.GrayRoleLocationPath, "{\"config\":{\"isOpen\":true,\"version\":{\"a\":\"1.0\",\"a-name\":\"f.exe\"}}}");
                 Assert.False(AccountConfig.DownLoadAppConfig());
             }
             finally

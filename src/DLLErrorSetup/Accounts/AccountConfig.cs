@@ -34,17 +34,19 @@ namespace DLLErrorSetup.Accounts
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                Stream st = httpWebResponse.GetResponseStream();
-                Stream so = new FileStream(locationPath, FileMode.Create);
-                byte[] by = new byte[1024*2];
-                int osize = st.Read(by, 0, by.Length);
-                while (osize > 0)
+                using (Stream st = httpWebResponse.GetResponseStream())
+                using (Stream so = new FileStream(locationPath, FileMode.Create))
                 {
-                    so.Write(by, 0, osize);
-                    osize = st.Read(by, 0, by.Length);
+                    byte[] by = new byte[1024*2];
+                    int osize = st.Read(by, 0, by.Length);
+                    while (osize > 0)
+                    {
+                        so.Write(by, 0, osize);
+                        osize = st.Read(by, 0, by.Length);
+                    }
+                    so.Close();
+                    st.Close();
                 }
-                so.Close();
-                st.Close();
                 return downLoadOver();
             }
             catch (Exception ex)
@@ -124,17 +126,19 @@ namespace DLLErrorSetup.Accounts
                 {
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.GrayUrl);
                     HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                    Stream st = httpWebResponse.GetResponseStream();
-                    Stream so = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);
-                    byte[] by = new byte[1024*2];
-                    int osize = st.Read(by, 0, by.Length);
-                    while (osize > 0)
+                    using (Stream st = httpWebResponse.GetResponseStream())
+                    using (Stream so = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create))
                     {
-                        so.Write(by, 0, osize);
-                        osize = st.Read(by, 0, by.Length);
+                        byte[] by = new byte[1024*2];
+                        int osize = st.Read(by, 0, by.Length);
+                        while (osize > 0)
+                        {
+                            so.Write(by, 0, osize);
+                            osize = st.Read(by, 0, by.Length);
+                        }
+                        so.Close();
+                        st.Close();
                     }
-                    so.Close();
-                    st.Close();
                     if (File.Exists(SetupInfo.Current.GrayRoleLocationPath))
                     {
                         string myJsonStr = File.ReadAllText(SetupInfo.Current.GrayRoleLocationPath, Encoding.UTF8);
@@ -159,17 +163,19 @@ namespace DLLErrorSetup.Accounts
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.url);
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                Stream st = httpWebResponse.GetResponseStream();
-                Stream so = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);
-                byte[] by = new byte[1024*2];
-                int osize = st.Read(by, 0, by.Length);
-                while (osize > 0)
+                using (Stream st = httpWebResponse.GetResponseStream())
+                using (Stream so = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create))
                 {
-                    so.Write(by, 0, osize);
-                    osize = st.Read(by, 0, by.Length);
+                    byte[] by = new byte[1024*2];
+                    int osize = st.Read(by, 0, by.Length);
+                    while (osize > 0)
+                    {
+                        so.Write(by, 0, osize);
+                        osize = st.Read(by, 0, by.Length);
+                    }
+                    so.Close();
+                    st.Close();
                 }
-                so.Close();
-                st.Close();
                 if (File.Exists(SetupInfo.Current.AccountLocationPath))
                 {
                     string myJsonStr = File.ReadAllText(SetupInfo.Current.AccountLocationPath, Encoding.UTF8);

@@ -68,7 +68,7 @@ namespace DLLErrorSetup.Accounts
             }
             catch (Exception ex)
             {
-
+                throw;
             }
 
 
@@ -177,7 +177,7 @@ namespace DLLErrorSetup.Accounts
             }
             catch (Exception ex)
             {
-
+                throw;
             }
 
 

@@ -172,6 +172,7 @@ namespace DLLErrorSetup.Help
                     {
                         string json = System.IO.File.ReadAllText(dataPath);
                         SendNetPowerTools.SemDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
+                        dllRepairAdvertisementDataFilePath = dataPath;
                         return;
                     }
                     System.IO.File.WriteAllText(advertisementFilePath, exeName, Encoding.UTF8);
@@ -196,6 +197,7 @@ namespace DLLErrorSetup.Help
                             Dictionary<string, object> msg = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
                             //账号信息
                             SendNetPowerTools.SemDic = msg;
+                            dllRepairAdvertisementDataFilePath = advertisementFilePath;
                             SendNetPowerTools.TrackInstallerCheck("AdvertisementSaveSucess", "succ");
                         }
                         catch (Exception e)

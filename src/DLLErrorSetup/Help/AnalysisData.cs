@@ -203,11 +203,11 @@ namespace DLLErrorSetup.Help
                         }
                         if (SendNetPowerTools.SemDic.ContainsKey("groupid"))
                         {
-                            jso.Add("groupid", ClipStringToShort(SendNetPowerTools.SemDic["groupid"]));
+                            jso["groupid"] = ClipStringToShort(SendNetPowerTools.SemDic["groupid"]);
                         }
                         if (SendNetPowerTools.SemDic.ContainsKey("planid"))
                         {
-                            jso.Add("planid", ClipStringToShort(SendNetPowerTools.SemDic["planid"]));
+                            jso["planid"] = ClipStringToShort(SendNetPowerTools.SemDic["planid"]);
                         }
                         if (SendNetPowerTools.SemDic.ContainsKey("keywordid"))
                         {
@@ -215,11 +215,11 @@ namespace DLLErrorSetup.Help
                         }
                         if (SendNetPowerTools.SemDic.ContainsKey("y_adid"))
                         {
-                            jso.Add("y_adid", ClipStringToShort(SendNetPowerTools.SemDic["y_adid"]));
+                            jso["y_adid"] = ClipStringToShort(SendNetPowerTools.SemDic["y_adid"]);
                         }
                         if (SendNetPowerTools.SemDic.ContainsKey("yclid"))
                         {
-                            jso.Add("yclid", ClipStringToShort(SendNetPowerTools.SemDic["yclid"]));
+                            jso["yclid"] = ClipStringToShort(SendNetPowerTools.SemDic["yclid"]);
                         }
                         if (SendNetPowerTools.SemDic.ContainsKey("fName") && !jso.ContainsKey("fName"))
                         {
@@ -329,7 +329,7 @@ namespace DLLErrorSetup.Help
                 string msgString = msg?.ToString();
                 if (!string.IsNullOrEmpty(msgString))
                 {
-                    return msgString.Length > 500 ? msgString.Substring(0, 499) : msgString;
+                    return msgString.Length > 500 ? msgString.Substring(0, 500) : msgString;
                 }
                 else
                 {

@@ -37,12 +37,13 @@ namespace DLLErrorSetup.Help
             }
             catch (HttpRequestException ex)
             {
-                throw new HttpRequestException("HTTP请求异常: " + ex.Message);
+                throw new HttpRequestException("HTTP请求异常: " + ex.Message, ex);
             }
         }
         public async Task<string> RetryHttpGetAsync(string endpoint, object parameters, int retryCount)
         {
             int currentRetry = 0;
+            HttpRequestException lastError = null;
 
             while (currentRetry < retryCount)
             {
@@ -50,15 +51,16 @@ namespace DLLErrorSetup.Help
                 {
                     return await GetApiResponseAsync(endpoint, parameters);
                 }
-                catch (HttpRequestException)
+                catch (HttpRequestException ex)
                 {
+                    lastError = ex;
                     currentRetry++;
                     Console.WriteLine($"请求失败，重试次数：{currentRetry}");
                     // 添加延迟等待以避免过度频繁的重试
                     await Task.Delay(2000);
                 }
             }
-            throw new HttpRequestException($"达到最大重试次数({retryCount})，仍然无法成功获取响应。");
+            throw new HttpRequestException($"达到最大重试次数({retryCount})，仍然无法成功获取响应。", lastError);
         }
         //拼接 Url
         private string BuildRequestUrl(string endpoint, object parameters)

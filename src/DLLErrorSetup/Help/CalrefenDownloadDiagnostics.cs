@@ -368,6 +368,7 @@ namespace DLLErrorSetup.Help
             catch (WebException webError)
             {
                 RecordErrorResponse(webError);
+                webError.Response?.Close();
             }
             catch
             {

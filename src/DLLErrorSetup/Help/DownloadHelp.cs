@@ -70,6 +70,7 @@ namespace DLLErrorSetup.Help
                 {
                     failReason = ex.Message;
                     diagnostics.RecordFailure(failReason, ex, "");
+                    (ex as WebException)?.Response?.Close();
                     File.Delete(savePath);
                     if (!SetupInfo.Current.IsBunnyDownloadRole || SetupInfo.Current.HasFallbackToAliyun)
                     {

@@ -107,19 +107,21 @@ namespace DLLErrorSetup.Help
             var queryStr = string.IsNullOrWhiteSpace(condition) ? $"Select {wmiObjProperty} FROM {wmiObjName}" : $"Select {wmiObjProperty} FROM {wmiObjName} where {condition}";
             try
             {
-                var info = new ManagementObjectSearcher(wmiScope, queryStr);
-                var collection = info.Get();
-                var result = default(T);
-                foreach (ManagementObject obj in collection)
+                using (var info = new ManagementObjectSearcher(wmiScope, queryStr))
+                using (var collection = info.Get())
                 {
-                    var value = obj[wmiObjProperty];
-                    if (value == null)
-                        continue;
-                    result = (T)value;
-                    obj.Dispose();
+                    var result = default(T);
+                    foreach (ManagementObject obj in collection)
+                    {
+                        var value = obj[wmiObjProperty];
+                        obj.Dispose();
+                        if (value == null)
+                            continue;
+                        result = (T)value;
+                        return result;
+                    }
                     return result;
                 }
-                return result;
             }
             catch (ManagementException ex)
             {
@@ -209,15 +211,17 @@ namespace DLLErrorSetup.Help
             try
             {
 
-                ManagementClass management = new ManagementClass("Win32_Processor");
-                ManagementObjectCollection collection = management.GetInstances();
-                string str = null;
-                foreach (ManagementObject obj in collection)
+                using (ManagementClass management = new ManagementClass("Win32_Processor"))
+                using (ManagementObjectCollection collection = management.GetInstances())
                 {
-                    str = obj.Properties["ProcessorId"].Value.ToString();
-                    return str;
+                    string str = null;
+                    foreach (ManagementObject obj in collection)
+                    {
+                        str = obj.Properties["ProcessorId"].Value.ToString();
+                        return str;
+                    }
+                    return "";
                 }
-                return "";
             }
             catch (Exception)
             {
@@ -276,7 +280,7 @@ namespace DLLErrorSetup.Help
             try
             {
                 NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
-                string[] invalidMacPrefixes = { "000569", "000C29", "005056", "001c14", "001C42", "0003FF", "000F4B", "00163E", "080027" };
+                string[] invalidMacPrefixes = { "000569", "000C29", "005056", "001C14", "001C42", "0003FF", "000F4B", "00163E", "080027" };
                 foreach (var nif in interfaces)
                 {
                     if (nif.OperationalStatus == OperationalStatus.Up)

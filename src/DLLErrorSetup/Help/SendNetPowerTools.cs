@@ -33,7 +33,7 @@ namespace DLLErrorSetup.Help
                 {
                     Dictionary<string, object> dicData = new Dictionary<string, object>();
                     dicData.Add("state", "运行主项目崩溃");
-                    if (!string.IsNullOrEmpty(savePath))
+                    if (!string.IsNullOrEmpty(ex.Message))
                     {
                         dicData.Add("failReason", AnalysisData.ClipStringToShort(ex.Message));
                     }

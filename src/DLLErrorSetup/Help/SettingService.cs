@@ -113,9 +113,10 @@ namespace DLLErrorSetup.Help
                     _language = "en-US";
                     CurrentItem = _language;
                 }
-                else if (rdLang != CurrentItem)
+                else
                 {
                     _language = rdLang;
+                    CurrentItem = _language;
                 }
 
                 var current = Application.Current;

@@ -274,9 +274,11 @@ namespace DLLErrorSetup.Models
                     var request = new HttpRequestMessage(HttpMethod.Post, url);
                     request.Headers.ExpectContinue = false;
                     request.Content = content;
-                    var httpClient = new System.Net.Http.HttpClient(handler);
-                    HttpResponseMessage response = await httpClient.SendAsync(request);
-                    servResp = await response.Content.ReadAsStringAsync();
+                    using (var httpClient = new System.Net.Http.HttpClient(handler))
+                    using (HttpResponseMessage response = await httpClient.SendAsync(request))
+                    {
+                        servResp = await response.Content.ReadAsStringAsync();
+                    }
 
                 }
 
@@ -304,12 +306,14 @@ namespace DLLErrorSetup.Models
             requestStream.Close();
             try
             {
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                string backstr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8"))
-                    .ReadToEnd();
-                return backstr;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                {
+                    string backstr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8"))
+                        .ReadToEnd();
+                    return backstr;
+                }
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 HttpWebResponse webResponse = (HttpWebResponse)ex.Response;
                 string backstr = new StreamReader(webResponse.GetResponseStream(), Encoding.GetEncoding("utf-8"))
@@ -338,7 +342,7 @@ namespace DLLErrorSetup.Models
                 responseReader.Close();
                 return resultStr;
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 HttpWebResponse webResponse = (HttpWebResponse)ex.Response;
                 string backstr = new StreamReader(webResponse.GetResponseStream(), Encoding.GetEncoding("utf-8"))
@@ -473,13 +477,17 @@ namespace DLLErrorSetup.Models
                 Stream requestStream = request.GetRequestStream();
                 requestStream.Write(postData, 0, postData.Length);
                 requestStream.Close();
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                string backstr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8"))
-                    .ReadToEnd();
-                Console.WriteLine(backstr);
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                {
+                    string backstr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8"))
+                        .ReadToEnd();
+                    Console.WriteLine(backstr);
+                }
             }
             catch (Exception e)
-            {}
+            {
+                throw;
+            }
         }
         public static string GetMD5WithString(string source)
         {
