@@ -44,8 +44,6 @@ namespace DLLErrorSetup.Accounts
                         so.Write(by, 0, osize);
                         osize = st.Read(by, 0, by.Length);
                     }
-                    so.Close();
-                    st.Close();
                 }
                 return downLoadOver();
             }
@@ -136,8 +134,6 @@ namespace DLLErrorSetup.Accounts
                             so.Write(by, 0, osize);
                             osize = st.Read(by, 0, by.Length);
                         }
-                        so.Close();
-                        st.Close();
                     }
                     if (File.Exists(SetupInfo.Current.GrayRoleLocationPath))
                     {
@@ -173,8 +169,6 @@ namespace DLLErrorSetup.Accounts
                         so.Write(by, 0, osize);
                         osize = st.Read(by, 0, by.Length);
                     }
-                    so.Close();
-                    st.Close();
                 }
                 if (File.Exists(SetupInfo.Current.AccountLocationPath))
                 {

@@ -50,7 +50,6 @@ namespace DLLErrorSetup.Until
                 byte[] data = Encoding.Default.GetBytes(txtContent);    //定义一个字节数组用于将要输入文件中的字符串转换成字节序列
                 fs.Write(data, 0, data.Length);    //开始写入
                 fs.Flush();    //清空缓冲区
-                fs.Close();    //关闭文件对象
             }
         }
         public static string GetDownExeName(string downExeName)
